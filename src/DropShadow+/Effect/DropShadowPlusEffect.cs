@@ -14,6 +14,14 @@ using System.Drawing;
 
 namespace DropShadowPlusEffect
 {
+    public class DropShadowPlusSupportInfo : IPluginSupportInfo
+    {
+        public string DisplayName => DropShadowPlusEffectPlugin.StaticName;
+        public string Author => "ElvoZa";
+        public string Copyright => "Copyright ©2024 by ElvoZa";
+        public Version Version => new Version(1, 0);
+    }
+
     [PluginSupportInfo(typeof(DropShadowPlusSupportInfo), DisplayName = "Drop Shadow+")]
     public class DropShadowPlusEffectPlugin : PropertyBasedGpuImageEffect
     {
@@ -33,6 +41,11 @@ namespace DropShadowPlusEffect
         private string comment;
         private int tabShowing;
         private PdnRotateZoomEffect rzEffect;
+
+        public DropShadowPlusEffectPlugin()
+            : base(StaticName, StaticIcon, SubmenuName, new GpuImageEffectOptions() { IsConfigurable = true })
+        {
+        }
 
         public enum PropertyNames
         {
