@@ -26,7 +26,8 @@ namespace PaintDotNet.Direct2D1
     {
         public IDeviceImage CreateBufferedImage(IDeviceImage image) => new BufferedImage(this, image);
 
-        public IDeviceImage CreateImageFromBitmap(IBitmap<ColorBgra32> bitmap) => new BitmapImage(bitmap);
+        public IDeviceImage CreateImageFromBitmap(IBitmap<ColorBgra32> bitmap) =>
+            ((MemoryBitmap<ColorBgra32>)bitmap).IsLocked ? throw new InvalidOperationException("the bitmap is locked") : new BitmapImage(bitmap);
 
         // No effect is applied: the pixels are those of the bitmap that the image's input 0 leads to.
         public IBitmapSource<T> CreateBitmapSourceFromImage<T>(SizeInt32 size, IDeviceImage image) where T : unmanaged

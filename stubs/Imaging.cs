@@ -37,7 +37,7 @@ namespace PaintDotNet.Imaging
         IBitmapLock<T> Lock(BitmapLockOptions options);
     }
 
-    public interface IBitmapLock<T>
+    public interface IBitmapLock<T> : IDisposable
         where T : unmanaged
     {
         RegionPtr<T> AsRegionPtr();
@@ -53,14 +53,22 @@ namespace PaintDotNet.Imaging
         public IBitmap<T> CreateBitmap<T>(SizeInt32 size) where T : unmanaged => new MemoryBitmap<T>(size);
     }
 
-    public sealed class MemoryBitmap<T>(SizeInt32 size) : IBitmap<T>, IBitmapLock<T>
+    public sealed class MemoryBitmap<T>(SizeInt32 size) : IBitmap<T>
         where T : unmanaged
     {
         private readonly T[] pixels = new T[size.Width * size.Height];
+        private int locks;
 
         public SizeInt32 Size => size;
 
-        public IBitmapLock<T> Lock(BitmapLockOptions options) => this;
+        // A bitmap that is locked can't be made into an image until each lock is disposed.
+        public bool IsLocked => locks > 0;
+
+        public IBitmapLock<T> Lock(BitmapLockOptions options)
+        {
+            locks++;
+            return new BitmapLock(this);
+        }
 
         public RegionPtr<T> AsRegionPtr() => new(pixels, size.Width, size.Height);
 
@@ -87,6 +95,13 @@ namespace PaintDotNet.Imaging
 
         public void Dispose()
         {
+        }
+
+        private sealed class BitmapLock(MemoryBitmap<T> bitmap) : IBitmapLock<T>
+        {
+            public RegionPtr<T> AsRegionPtr() => bitmap.AsRegionPtr();
+
+            public void Dispose() => bitmap.locks--;
         }
     }
 

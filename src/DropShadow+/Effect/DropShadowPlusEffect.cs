@@ -488,12 +488,14 @@ namespace DropShadowPlusEffect
 
                     var longPrecision = new PrecisionEffect(deviceContext, new PrecisionEffect(deviceContext, matrix2, BufferPrecision.UInt8Normalized), BufferPrecision.Float32);
                     
-                    IBitmapLock<ColorBgra32> bitmapLock = tempBitmap2.Lock(BitmapLockOptions.ReadWrite);
-                    IBitmapLock<ColorBgra32> lockItForMe = tempBitmap1.Lock(BitmapLockOptions.Read);
-                    using (var pargb32 = deviceContext.CreateBitmapSourceFromImage<ColorPbgra32>(Environment.Document.Size, longPrecision))
-                        pargb32.CopyPixels(lockItForMe.AsRegionPtr().Cast<ColorPbgra32>());
+                    using (IBitmapLock<ColorBgra32> bitmapLock = tempBitmap2.Lock(BitmapLockOptions.ReadWrite))
+                    using (IBitmapLock<ColorBgra32> lockItForMe = tempBitmap1.Lock(BitmapLockOptions.Read))
+                    {
+                        using (var pargb32 = deviceContext.CreateBitmapSourceFromImage<ColorPbgra32>(Environment.Document.Size, longPrecision))
+                            pargb32.CopyPixels(lockItForMe.AsRegionPtr().Cast<ColorPbgra32>());
 
-                    AA(bitmapLock.AsRegionPtr(), lockItForMe.AsRegionPtr(), Environment.SourceImage.GetLocalBounds(deviceContext).Int32Bound, Environment.SourceImage.GetLocalBounds(deviceContext).Int32Bound);
+                        AA(bitmapLock.AsRegionPtr(), lockItForMe.AsRegionPtr(), Environment.SourceImage.GetLocalBounds(deviceContext).Int32Bound, Environment.SourceImage.GetLocalBounds(deviceContext).Int32Bound);
+                    }
                     var source2 = deviceContext.CreateImageFromBitmap(tempBitmap2);
 
                     var matrix4 = new ColorMatrixEffect(deviceContext);
