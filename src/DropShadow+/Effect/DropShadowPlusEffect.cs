@@ -81,7 +81,7 @@ namespace DropShadowPlusEffect
                 new DoubleVector3Property(PropertyNames.Tilt, new Vector3Double(0, -90, 60), new Vector3Double(-180, -180, 0), new Vector3Double(180, 180, 90)),
                 new DoubleVectorProperty(PropertyNames.Location, new Vector2Double(0, 0), new Vector2Double(-1, -1), new Vector2Double(1, 1)),
                 new DoubleProperty(PropertyNames.Zoom, 1, 0, 2),
-                StaticListChoiceProperty.CreateForEnum<AAOptions>(PropertyNames.AA, 0, false),
+                StaticListChoiceProperty.CreateForEnum<AAOptions>(PropertyNames.AA, AAOptions.Blurred, false),
                 new StringProperty(PropertyNames.Comment, ""),
                 new TabContainerStateProperty(PropertyNames.TabContainer)
             ];
@@ -451,7 +451,7 @@ namespace DropShadowPlusEffect
                     castShadow.Properties.Angle.SetValue((float)angle);
                     castShadow.Properties.BlurRadius.SetValue(0);
                     castShadow.Properties.Distance.SetValue(1.5f);
-                    castShadow.Properties.Color.SetValue((ColorRgba128Float)ColorBgra.FromBgra(0, 0, 0, 255));
+                    castShadow.Properties.Color.SetValue((ColorRgba128Float)ColorBgra.Black);
                     castShadow.Properties.ShadowOnly.SetValue(true);
 
                     var motionBlur = new PdnMotionBlurEffect(deviceContext);
@@ -499,7 +499,7 @@ namespace DropShadowPlusEffect
                     var source2 = deviceContext.CreateImageFromBitmap(tempBitmap2);
 
                     var matrix4 = new ColorMatrixEffect(deviceContext);
-                    if (aa >= 2)
+                    if (aa >= (byte)AAOptions.Aliased)
                     {
                         matrix4.Properties.Input.Set(longPrecision, true);
                     }
@@ -543,7 +543,7 @@ namespace DropShadowPlusEffect
                     shadowBlur.Properties.Optimization.SetValue(GaussianBlurOptimization2.Quality);
                     ise.Properties.Inputs[1].Set(shadowBlur, true);
 
-                    if (aa >= 1)
+                    if (aa >= (byte)AAOptions.AntiAliased)
                     {
                         ise.Properties.Index.SetValue(0);
                     }
