@@ -6,10 +6,6 @@ using PaintDotNet.Rendering;
 
 namespace PaintDotNet.Direct2D1
 {
-    public interface IDirect2DFactory
-    {
-    }
-
     public interface IDeviceImage
     {
         RectFloat GetLocalBounds(IDeviceContext deviceContext);

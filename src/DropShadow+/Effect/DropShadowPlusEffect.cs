@@ -425,7 +425,6 @@ namespace DropShadowPlusEffect
         protected override IDeviceImage OnCreateOutput(IDeviceContext deviceContext)
         {
             var source = deviceContext.CreateBufferedImage(Environment.SourceImage);
-            IDirect2DFactory d2dFactory = Services.GetService<IDirect2DFactory>();
             IImagingFactory imagingFactory = Services.GetService<IImagingFactory>();
             using var tempBitmap1 = imagingFactory.CreateBitmap<ColorBgra32>(Environment.Document.Size);
             using var tempBitmap2 = imagingFactory.CreateBitmap<ColorBgra32>(Environment.Document.Size);
